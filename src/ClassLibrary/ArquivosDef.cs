@@ -138,6 +138,10 @@ namespace ClassLibrary
 
         public const string Sta_ERR = "-sta.err";
 
+        public const string Emt = "-emt.xml";
+
+        public const string Dwn = "-dwn.xml";
+
         public const string Emt_ERR = "-emt.err";
 
         public const string Dwn_ERR = "-dwn.err";

@@ -53,12 +53,12 @@ namespace ClassLibrary
             }
         }
         /// <summary>
-        /// ASCII encoding turns every non-ASCII character, accented letters included, into '?'.
+        /// UTF-8, as the XML declarations say, so accented letters pass unchanged.
         /// </summary>
         public static MemoryStream StringXmlToStream(string strXml)
         {
             byte[] bytXML = new byte[strXml.Length];
-            System.Text.ASCIIEncoding enc = new System.Text.ASCIIEncoding();
+            System.Text.UTF8Encoding enc = new System.Text.UTF8Encoding();
             bytXML = enc.GetBytes(strXml);
             MemoryStream ms = new MemoryStream(bytXML);
             ms.Seek(0, System.IO.SeekOrigin.Begin);

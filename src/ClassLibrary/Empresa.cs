@@ -168,7 +168,7 @@ namespace ClassLibrary
         public static void GravarLogs(string xStr)
         {
             StreamWriter sw = new StreamWriter(@"c:\temp\x.log", true, Encoding.ASCII);
-            sw.WriteLine(System.DateTime.Now.ToString("yyyyMMddThhmmss") + " - " +xStr);
+            sw.WriteLine(System.DateTime.Now.ToString("yyyyMMddTHHmmss") + " - " +xStr);
             sw.Close();
         }
 

@@ -190,7 +190,7 @@ namespace ClassLibrary
 		{
             // The timestamp in the name keeps successive status requests from replacing each
             // other, unless two are made within the same second.
-            NomeXml = System.DateTime.Now.ToString("yyyyMMddThhmmss") + "-ped-sta.xml";
+            NomeXml = System.DateTime.Now.ToString("yyyyMMddTHHmmss") + "-ped-sta.xml";
 
             System.Text.StringBuilder conteudo = new System.Text.StringBuilder();
             conteudo.Append(@"<?xml version=""1.0"" encoding=""UTF-8""?>");
@@ -208,10 +208,8 @@ namespace ClassLibrary
 		{
             // Characters 13-14 of the lot are the event sequence, so the lot must be at least 15
             // characters long. For example, a lot ending in "03" gives the suffix "03" and
-            // nSeqEvento 3. This produces the same "-ped-car.xml" name as Corrigir, so a
-            // manifestation and a correction letter with the same key and sequence overwrite each
-            // other.
-            NomeXml = sChaveNFe + sLote.Substring(13, 2) + "-ped-car.xml";
+            // nSeqEvento 3.
+            NomeXml = sChaveNFe + sLote.Substring(13, 2) + ExtXml.PedMan;
 
             System.Text.StringBuilder conteudo = new System.Text.StringBuilder();
             conteudo.Append("<?xml version=\"1.0\" encoding=\"utf-8\"?>");
