@@ -16,7 +16,7 @@ config='c:\temp\var\nfconfig.xml'
 for x in "$raiz"/src/ClassLibrary/xsd/*.xsd; do cp "$x" "$pasta\\xsd\\${x##*/}"; done
 cnpj=$(sed -n 's:.*<CNPJ>\(.*\)</CNPJ>.*:\1:p' "$config")
 porta=$(sed -n 's|.*<NFeStatusServico>http://127.0.0.1:\([0-9]*\)/.*|\1|p' "$config")
-if ! certmgr -list -c My | grep -q "$cnpj"; then
+if ! certmgr -list -c My 2>/dev/null | grep -q "$cnpj"; then
     openssl req -x509 -newkey rsa:2048 -nodes -keyout cert.key -out cert.crt -days 365 -subj "/CN=EMPRESA TESTE:$cnpj" 2>/dev/null
     openssl pkcs12 -export -legacy -in cert.crt -inkey cert.key -out cert.pfx -passout pass:nfe30
     certmgr -add -c -p nfe30 My cert.pfx >/dev/null
