@@ -27,7 +27,15 @@ namespace ClassLibrary
 
         public void Validar()
         {
-            Mensagem = oAux.ValidarArqXml(vXmlNFeDadosMsg, 0);
+            Validar(vXmlNFeDadosMsg);
+        }
+
+        /// <summary>
+        /// Tipo do arquivo pelo elemento raiz: Erro 0, ou 1 com o texto do validador em Mensagem.
+        /// </summary>
+        private void Validar(string pArquivo)
+        {
+            Mensagem = oAux.ValidarArqXml(pArquivo, 0);
             Erro = Mensagem == string.Empty ? 0 : 1;
         }
 
@@ -164,8 +172,7 @@ namespace ClassLibrary
             }
             if (Erro == 0)
             {
-                Mensagem = oAux.ValidarArqXml(vXmlEnviado, 0);
-                Erro = Mensagem == string.Empty ? 0 : 1;
+                Validar(vXmlEnviado);
             }
             if (Erro == 0 && !InternetCS.IsConnectedToInternet())
             {
