@@ -84,9 +84,9 @@ namespace Library.Tests
             Assert.StartsWith("100 - ", oNfe.Erro);
             Assert.Equal(sProtocolo, Texto(Arquivo(Empresa.PastaRetorno, sChave, ExtXml.PedSit, ExtXmlRet.RetSit), "nProt"));
 
-            Assert.Equal(0, oNfe.Cancelar("000000000000203", sChave, sProtocolo, "Emissão em duplicidade, pedido refeito"));
+            Assert.Equal(0, oNfe.Cancelar("000000000000203", sChave, sProtocolo, "Emissão em duplicidade & pedido refeito"));
             Assert.Equal("135", Texto(Empresa.PastaEnvio + "\\" + sChave + ExtXmlRet.RetCan, "cStat", 1));
-            Assert.Contains("<xJust>Emissão em duplicidade, pedido refeito</xJust>", File.ReadAllText(Empresa.PastaEnvio + "\\" + sChave + ExtXml.PedCan, Encoding.UTF8));
+            Assert.Contains("<xJust>Emissão em duplicidade &amp; pedido refeito</xJust>", File.ReadAllText(Empresa.PastaEnvio + "\\" + sChave + ExtXml.PedCan, Encoding.UTF8));
 
             Assert.Equal(0, oNfe.Consultar(sChave));
             Assert.StartsWith("101 - ", oNfe.Erro);
@@ -97,13 +97,14 @@ namespace Library.Tests
         {
             string sChave = Autorizar(204, Destinatario);
 
-            Assert.Equal(0, oNfe.Corrigir("000000000000204", sChave, "Corrige o endereço do destinatário"));
+            Assert.Equal(0, oNfe.Corrigir("000000000000204", sChave, "Corrige o endereço <rua> & número do destinatário"));
             Assert.Equal(0, oNfe.Manifestar("000000000000204", sChave, "210200", "Confirmacao da Operacao", ""));
 
             Assert.Equal("135", Texto(Empresa.PastaEnvio + "\\" + sChave + "04" + ExtXmlRet.RetCar, "cStat", 1));
             Assert.Equal("135", Texto(Empresa.PastaEnvio + "\\" + sChave + "04" + ExtXmlRet.RetMan, "cStat", 1));
             Assert.Equal("110110", Texto(Empresa.PastaEnvio + "\\" + sChave + "04" + ExtXml.PedCar, "tpEvento"));
             Assert.Equal("210200", Texto(Empresa.PastaEnvio + "\\" + sChave + "04" + ExtXml.PedMan, "tpEvento"));
+            Assert.Equal("Corrige o endereço <rua> & número do destinatário", Texto(Empresa.PastaEnvio + "\\" + sChave + "04" + ExtXml.PedCar, "xCorrecao"));
         }
 
         [Fact]
@@ -111,10 +112,11 @@ namespace Library.Tests
         {
             string sChave = "3526" + Ambiente.CNPJ + "55001000000900000000910";
 
-            Assert.Equal(0, oNfe.Inutilizar(sChave, "Numeracao pulada por falha no sistema"));
+            Assert.Equal(0, oNfe.Inutilizar(sChave, "Numeracao pulada por falha no sistema & rede"));
 
             Assert.StartsWith("102 - ", oNfe.Erro);
             Assert.Equal("102", Texto(Empresa.PastaEnvio + "\\" + sChave + ExtXmlRet.RetInu, "cStat"));
+            Assert.Equal("Numeracao pulada por falha no sistema & rede", Texto(Empresa.PastaEnvio + "\\" + sChave + ExtXml.PedInu, "xJust"));
         }
 
         [Fact]

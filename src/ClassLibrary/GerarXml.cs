@@ -75,9 +75,8 @@ namespace ClassLibrary
             conteudo.AppendFormat("<serie>{0}</serie>", int.Parse(sChave.Substring(20, 3)).ToString());
             conteudo.AppendFormat("<nNFIni>{0}</nNFIni>", int.Parse(sChave.Substring(23, 9)).ToString());
             conteudo.AppendFormat("<nNFFin>{0}</nNFFin>", int.Parse(sChave.Substring(32, 9)).ToString());
-            // The justification is inserted as raw text. Characters such as '<' or '&' make the
-            // document malformed, and the Load in GravarArquivoParaEnvio then throws.
-            conteudo.AppendFormat("<xJust>{0}</xJust>", sJustificativa);
+            // The justification is escaped, so characters such as '<' or '&' stay text.
+            conteudo.AppendFormat("<xJust>{0}</xJust>", System.Security.SecurityElement.Escape(sJustificativa));
             conteudo.Append("</infInut>");
             conteudo.Append("</inutNFe>");
 
@@ -230,13 +229,13 @@ namespace ClassLibrary
             conteudo.AppendFormat("<nSeqEvento>{0}</nSeqEvento>", int.Parse(sLote.Substring(13, 2)).ToString());
             conteudo.AppendFormat("<verEvento>{0}</verEvento>", ConfiguracaoApp.VersaoXmlManifEvento);
             conteudo.Append("<detEvento versao=\"" + ConfiguracaoApp.VersaoXmlManifEvento + "\">");
-            conteudo.AppendFormat("<descEvento>{0}</descEvento>", sEvento);
+            conteudo.AppendFormat("<descEvento>{0}</descEvento>", System.Security.SecurityElement.Escape(sEvento));
 
             // Only event 210240 carries a justification. For other codes sJustificativa is
             // ignored.
             if (cEvento == "210240")
             {
-                conteudo.AppendFormat("<xJust>{0}</xJust>", sJustificativa);
+                conteudo.AppendFormat("<xJust>{0}</xJust>", System.Security.SecurityElement.Escape(sJustificativa));
             }
 
             conteudo.Append("</detEvento>");
@@ -268,7 +267,7 @@ namespace ClassLibrary
             conteudo.AppendFormat("<verEvento>{0}</verEvento>", ConfiguracaoApp.VersaoXmlCartaEvento);
             conteudo.Append("<detEvento versao=\"" + ConfiguracaoApp.VersaoXmlCartaEvento + "\">");
             conteudo.Append("<descEvento>Carta de Correcao</descEvento>");
-            conteudo.AppendFormat("<xCorrecao>{0}</xCorrecao>", sJustificativa);
+            conteudo.AppendFormat("<xCorrecao>{0}</xCorrecao>", System.Security.SecurityElement.Escape(sJustificativa));
             // This text is sent verbatim as the conditions of use. Any change to its wording
             // alters the request content.
             conteudo.Append("<xCondUso>A Carta de Correcao e disciplinada pelo paragrafo 1o-A do art. 7o do Convenio S/N, de 15 de dezembro de 1970 e pode ser utilizada para regularizacao de erro ocorrido na emissao de documento fiscal, desde que o erro nao esteja relacionado com: I - as variaveis que determinam o valor do imposto tais como: base de calculo, aliquota, diferenca de preco, quantidade, valor da operacao ou da prestacao; II - a correcao de dados cadastrais que implique mudanca do remetente ou do destinatario; III - a data de emissao ou de saida.</xCondUso>");
@@ -308,7 +307,7 @@ namespace ClassLibrary
             conteudo.Append("<detEvento versao=\"" + ConfiguracaoApp.VersaoXmlCancEvento + "\">");
             conteudo.Append("<descEvento>Cancelamento</descEvento>");
             conteudo.AppendFormat("<nProt>{0}</nProt>", sProtocolo);
-            conteudo.AppendFormat("<xJust>{0}</xJust>", sJustificativa);
+            conteudo.AppendFormat("<xJust>{0}</xJust>", System.Security.SecurityElement.Escape(sJustificativa));
             conteudo.Append("</detEvento>");
             conteudo.Append("</infEvento>");
             conteudo.Append("</evento>");

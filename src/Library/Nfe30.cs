@@ -196,8 +196,10 @@ namespace Library
                 File.Delete(sArq);
             }
             QRCodeEncoder qrCodeEncoder = new QRCodeEncoder();
-            Bitmap bmp = qrCodeEncoder.Encode(sDat);
-            bmp.Save(sArq);
+            using (Bitmap bmp = qrCodeEncoder.Encode(sDat))
+            {
+                bmp.Save(sArq);
+            }
             // Returns 0 when the image file exists after saving, otherwise 1.
             if(File.Exists(sArq))
             {
