@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Collections.Concurrent;
-using Vano = MessagingToolkit.QRCode.Codec.QRCodeEncoder;
 using MessagingToolkit.QRCode.Codec;
 using MessagingToolkit.QRCode.Codec.Util;
 
