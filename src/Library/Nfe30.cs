@@ -27,22 +27,12 @@ namespace Library
         /// Holds the text of the last operation's message; the numeric code is the method's return
         /// value.
         /// </summary>
-        string __Erro;
-        public string Erro
-        {
-            get { return __Erro; }
-            set { __Erro = value; }
-        }
+        public string Erro { get; set; }
         /// <summary>
         /// Set only by operations that produce a named XML file; other operations leave the earlier
         /// value in place.
         /// </summary>
-        string __Mensagem;
-        public string Mensagem
-        {
-            get { return __Mensagem; }
-            set { __Mensagem = value; }
-        }
+        public string Mensagem { get; set; }
         /// <summary>
         /// A certificate is selected anew on every call, before signing starts.
         /// </summary>
@@ -50,13 +40,13 @@ namespace Library
         {
             Empresa.LimparLogs();
 
-            AssinaturaDigital Assinar = new AssinaturaDigital();
-            Assinar.vCertificado = Assinar.oCertificadoDigital.SelecionaCertificado();
+            AssinaturaDigital oAssinatura = new AssinaturaDigital();
+            oAssinatura.vCertificado = oAssinatura.oCertificadoDigital.SelecionaCertificado();
 
-            Assinar.Assinar(pChave);
+            oAssinatura.Assinar(pChave);
 
-            Erro = Assinar.Mensagem;
-            return Assinar.Erro;
+            Erro = oAssinatura.Mensagem;
+            return oAssinatura.Erro;
         }
         public int Validar(string pArqXml)
         {
