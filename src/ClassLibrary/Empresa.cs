@@ -174,8 +174,7 @@ namespace ClassLibrary
 
         public static void LimparLogs()
         {
-            string xx = @"c:\temp\x.log";
-            FileInfo fInfo = new FileInfo(xx);
+            FileInfo fInfo = new FileInfo(@"c:\temp\x.log");
             // A missing log file is skipped without error.
             if (fInfo.Exists)
             {
