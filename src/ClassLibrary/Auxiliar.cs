@@ -57,9 +57,8 @@ namespace ClassLibrary
         /// </summary>
         public static MemoryStream StringXmlToStream(string strXml)
         {
-            byte[] bytXML = new byte[strXml.Length];
             System.Text.UTF8Encoding enc = new System.Text.UTF8Encoding();
-            bytXML = enc.GetBytes(strXml);
+            byte[] bytXML = enc.GetBytes(strXml);
             MemoryStream ms = new MemoryStream(bytXML);
             ms.Seek(0, System.IO.SeekOrigin.Begin);
             return ms;
@@ -146,25 +145,25 @@ namespace ClassLibrary
         /// </summary>
         public string ValidarArqXml(string pArq, int iSchemaXml)
         {
-            string ValidarArqXml = string.Empty;
-            ValidarXmls Validar = new ValidarXmls();
-            Validar.TipoArquivoXml(pArq, iSchemaXml);
+            string sRetorno = string.Empty;
+            ValidarXmls oValidar = new ValidarXmls();
+            oValidar.TipoArquivoXml(pArq, iSchemaXml);
             Empresa.GravarLogs("ValidarArqXml: " + pArq + " - " + iSchemaXml.ToString());
-            if (Validar.nRetornoTipoArquivo >= 1 && Validar.nRetornoTipoArquivo <= (int)SchemaXml.MaxID)
+            if (oValidar.nRetornoTipoArquivo >= 1 && oValidar.nRetornoTipoArquivo <= SchemaXml.MaxID)
             {
-                Empresa.GravarLogs("ValidarArqXml: " + Empresa.PastaXsd + "\\" + Validar.sArquivoSchema);
-                Validar.Validar(pArq, Empresa.PastaXsd + "\\" + Validar.sArquivoSchema);
-                if (Validar.Erro != 0)
+                Empresa.GravarLogs("ValidarArqXml: " + Empresa.PastaXsd + "\\" + oValidar.sArquivoSchema);
+                oValidar.Validar(pArq, Empresa.PastaXsd + "\\" + oValidar.sArquivoSchema);
+                if (oValidar.Erro != 0)
                 {
-                    ValidarArqXml = Validar.Mensagem;
+                    sRetorno = oValidar.Mensagem;
                 }
             }
             else
             {
-                ValidarArqXml = Validar.sRetornoTipoArquivo;
+                sRetorno = oValidar.sRetornoTipoArquivo;
             }
 
-            return ValidarArqXml;
+            return sRetorno;
         }
         /// <summary>
         /// Reads the whole file as one string through File.OpenText's UTF-8 reader.
