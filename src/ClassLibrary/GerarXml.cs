@@ -56,7 +56,7 @@ namespace ClassLibrary
         {
             // The same key is used for the file name and for the Id attribute, so one voiding
             // request per key. A second call overwrites the earlier file.
-            NomeXml = sChave + "-ped-inu.xml";
+            NomeXml = sChave + ExtXml.PedInu;
             
             System.Text.StringBuilder conteudo = new System.Text.StringBuilder();
             conteudo.Append("<?xml version=\"1.0\" encoding=\"utf-8\"?>");
@@ -85,7 +85,7 @@ namespace ClassLibrary
 
 		public string Consultar(string pChave)
 		{
-		    NomeXml = pChave + "-ped-sit.xml";
+		    NomeXml = pChave + ExtXml.PedSit;
             
             System.Text.StringBuilder conteudo = new System.Text.StringBuilder();
             conteudo.Append("<?xml version=\"1.0\" encoding=\"UTF-8\"?>");
@@ -103,7 +103,7 @@ namespace ClassLibrary
 		{
 		    // The lot number is padded to 15 digits in both the file name and idLote, for example
 		    // 42 becomes "000000000000042".
-		    NomeXml = iLote.ToString("000000000000000") + "-env-lot.xml";
+		    NomeXml = iLote.ToString("000000000000000") + ExtXml.EnvLot;
            
             // Takes the last three characters of the file name without its extension. A name
             // shorter than three characters makes Substring throw.
@@ -149,7 +149,7 @@ namespace ClassLibrary
 		{
             // The file is named after the lot text, so reusing a lot value overwrites the earlier
             // query file.
-            NomeXml = sLote + "-ped-emt.xml";
+            NomeXml = sLote + ExtXml.PedEmt;
 
             System.Text.StringBuilder conteudo = new System.Text.StringBuilder();
             conteudo.Append("<?xml version=\"1.0\" encoding=\"utf-8\"?>");
@@ -169,7 +169,7 @@ namespace ClassLibrary
 
 		public string DownLoadNfe(string sChave)
 		{
-            NomeXml = sChave + "-ped-dwn.xml";
+            NomeXml = sChave + ExtXml.PedDwn;
  
             System.Text.StringBuilder conteudo = new System.Text.StringBuilder();
             conteudo.Append("<?xml version=\"1.0\" encoding=\"utf-8\"?>");
@@ -189,7 +189,7 @@ namespace ClassLibrary
 		{
             // The timestamp in the name keeps successive status requests from replacing each
             // other, unless two are made within the same second.
-            NomeXml = System.DateTime.Now.ToString("yyyyMMddTHHmmss") + "-ped-sta.xml";
+            NomeXml = System.DateTime.Now.ToString("yyyyMMddTHHmmss") + ExtXml.PedSta;
 
             System.Text.StringBuilder conteudo = new System.Text.StringBuilder();
             conteudo.Append(@"<?xml version=""1.0"" encoding=""UTF-8""?>");
@@ -248,7 +248,7 @@ namespace ClassLibrary
 
 		public string Corrigir(string sLote, string sChaveNFe, string sJustificativa)
 		{
-            NomeXml = sChaveNFe + sLote.Substring(13, 2) + "-ped-car.xml";
+            NomeXml = sChaveNFe + sLote.Substring(13, 2) + ExtXml.PedCar;
 
             System.Text.StringBuilder conteudo = new System.Text.StringBuilder();
             conteudo.Append(@"<?xml version=""1.0"" encoding=""utf-8""?>");
@@ -286,7 +286,7 @@ namespace ClassLibrary
 		{
             // The name has no sequence, so a repeated cancellation for the same key overwrites the
             // earlier file.
-            NomeXml = sChaveNFe + "-ped-can.xml";
+            NomeXml = sChaveNFe + ExtXml.PedCan;
 
             System.Text.StringBuilder conteudo = new System.Text.StringBuilder();
             conteudo.Append(@"<?xml version=""1.0"" encoding=""utf-8""?>");
@@ -334,11 +334,11 @@ namespace ClassLibrary
                     doc.XmlResolver = null;
                     doc.Load(sArqNFe);
 
-                    XmlNodeList infProt = doc.GetElementsByTagName("NFe");
+                    XmlNodeList nodeNFe = doc.GetElementsByTagName("NFe");
 
                     // The first element named NFe is taken. If there is none, the list index
                     // returns null and OuterXml throws NullReferenceException.
-                    XmlNode no = infProt[0];
+                    XmlNode no = nodeNFe[0];
                     string NFe = no.OuterXml;
 
                     string sXmldistNFe = "<?xml version=\"1.0\" encoding=\"utf-8\"?>";
@@ -350,7 +350,7 @@ namespace ClassLibrary
                     sXmldistNFe += "</nfeProc>";
 
                     //(122232222222533-procNfe.xml)
-                    string arqXmlNFe = Empresa.PastaEnvio + "\\" + sChave + "-procNFe.xml";
+                    string arqXmlNFe = Empresa.PastaEnvio + "\\" + sChave + ExtXmlRet.ProcNFe;
 
                     oSW = File.CreateText(arqXmlNFe);
 
@@ -385,17 +385,17 @@ namespace ClassLibrary
                 XmlNodeList infInut = doc.GetElementsByTagName("inutNFe");
 
                 XmlNode no = infInut[0];
-                string invInutNFe = no.OuterXml;
+                string inutNFe = no.OuterXml;
 
                 string sXmldistInut = "<?xml version=\"1.0\" encoding=\"utf-8\"?>";
                 sXmldistInut += "<procInutNFe xmlns=\"" + ConfiguracaoApp.nsURI + "\" versao=\"" + ConfiguracaoApp.VersaoXmlInut + "\">";
-                sXmldistInut += invInutNFe;
+                sXmldistInut += inutNFe;
                 sXmldistInut += sStrRetInutNFe;
                 sXmldistInut += "</procInutNFe>";
 
                 // If the name does not contain "-inu-ass.xml", Replace leaves the path unchanged
                 // and the input file is overwritten.
-                string arqXmlDistInut = sArqInutNFe.Replace("-inu-ass.xml", "-procInutNFe.xml");
+                string arqXmlDistInut = sArqInutNFe.Replace(ExtXml.AssInu, ExtXmlRet.RetInu);
                 oSW = File.CreateText(arqXmlDistInut);
 
                 oSW.Write(sXmldistInut);
@@ -438,7 +438,7 @@ namespace ClassLibrary
 
                 // If the name lacks "-man-ass.xml", the output path equals the input path and the
                 // signed request is overwritten.
-                string arqXmlManiNFe = sArqManifNFe.Replace("-man-ass.xml", "-procManifNFe.xml");
+                string arqXmlManiNFe = sArqManifNFe.Replace(ExtXml.AssMan, ExtXmlRet.RetMan);
                 oSW = File.CreateText(arqXmlManiNFe);
                 
                 oSW.Write(sXmldistManiNFe);
@@ -481,8 +481,8 @@ namespace ClassLibrary
 
                 // If the name lacks "-car-ass.xml", the output path equals the input path and the
                 // signed request is overwritten.
-                string arqXmlManiNFe = sArqCartNFe.Replace("-car-ass.xml", "-procCartNFe.xml");
-                oSW = File.CreateText(arqXmlManiNFe);
+                string arqXmlCartNFe = sArqCartNFe.Replace(ExtXml.AssCar, ExtXmlRet.RetCar);
+                oSW = File.CreateText(arqXmlCartNFe);
 
                 oSW.Write(sXmldistCartNFe);
             }
@@ -525,7 +525,7 @@ namespace ClassLibrary
 
                 // If the name lacks "-can-ass.xml", the output path equals the input path and the
                 // signed request is overwritten.
-                string arqXmlCancNFe = sArqCancNFe.Replace("-can-ass.xml", "-procCancNFe.xml");
+                string arqXmlCancNFe = sArqCancNFe.Replace(ExtXml.AssCan, ExtXmlRet.RetCan);
                 oSW = File.CreateText(arqXmlCancNFe);
 
                 oSW.Write(sXmldistCancNFe);
